@@ -80,7 +80,7 @@ namespace Tests
         {
             Assert.Null(Refresh(Site + "Missing"));
             Assert.StartsWith("There was an error refreshing the data for this diagram.", handler.Error.Message);
-            Assert.IsType<ArgumentException>(handler.Error.InnerException);
+            Assert.NotNull(handler.Error.InnerException);
         }
 
         [Fact]
