@@ -37,11 +37,13 @@ namespace Example
         }
 
         /// <summary>
-        /// Calls BeginGetData, waits for the callback up to the time-out, calls Cancel() when it passes, then EndGetData.
+        /// Sets the request's user on the thread, as ASP.NET does, calls BeginGetData, waits for the callback
+        /// up to the time-out, calls Cancel() when it passes, then EndGetData.
         /// </summary>
         public static DataSet GetData(VisioBdcHandler handler, HttpContext context, TimeSpan timeout)
         {
             ManualResetEvent called = new ManualResetEvent(false);
+            Thread.CurrentPrincipal = context.User;
             IAsyncResult result = handler.BeginGetData(context, delegate { called.Set(); }, null);
             if (!called.WaitOne(timeout))
             {

@@ -2,9 +2,12 @@
 // VisioBdcHandler calls. Its content is files on this machine: the environment variable SHAREPOINT_CONTENT
 // names the content folder; a site is the folder named by its URL's host and path; a list is
 // "<list name>.csv" there, its first row naming the fields as Title:TypeAsString, each further row an item.
+// A list with a "<list name>.readers" file beside it is read only by the users named there, one a line;
+// the user is the thread's principal, as the host sets it from the request.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 
 namespace Microsoft.SharePoint
 {
@@ -72,6 +75,11 @@ namespace Microsoft.SharePoint
                 if (!File.Exists(path))
                 {
                     throw new ArgumentException("List '" + listName + "' does not exist at this site.");
+                }
+                string readers = Path.Combine(folder, listName + ".readers");
+                if (File.Exists(readers) && Array.IndexOf(File.ReadAllLines(readers), Thread.CurrentPrincipal.Identity.Name) < 0)
+                {
+                    throw new UnauthorizedAccessException("Access denied.");
                 }
                 return new SPList(path);
             }
@@ -169,17 +177,9 @@ namespace Microsoft.SharePoint
         public string TypeAsString { get; private set; }
     }
 
-    /// <summary>
-    /// Runs code with the rights of the application pool: here, the rights of this process.
-    /// </summary>
     public static class SPSecurity
     {
         public delegate void CodeToRunElevated();
-
-        public static void RunWithElevatedPrivileges(CodeToRunElevated secureCode)
-        {
-            secureCode();
-        }
     }
 
     /// <summary>

@@ -29,6 +29,8 @@ namespace Tests
             Environment.SetEnvironmentVariable("SHAREPOINT_CONTENT", Content);
             WriteList("Orders", "ID:Counter,Customer:Text,Total:Currency,Paid:Boolean,Due:DateTime", "1,Contoso,12.5,True,2026-01-31", "2,,7,False,2026-02-28");
             WriteList("Empty", "ID:Counter,Customer:Text");
+            WriteList("Salaries", "ID:Counter,Salary:Currency", "1,5000");
+            File.WriteAllText(Path.Combine(Content, "localhost/sites/test/Salaries.readers"), "manager");
         }
 
         public void Dispose()
@@ -81,6 +83,15 @@ namespace Tests
             Assert.Null(Refresh(Site + "Missing"));
             Assert.StartsWith("There was an error refreshing the data for this diagram.", handler.Error.Message);
             Assert.NotNull(handler.Error.InnerException);
+        }
+
+        [Fact]
+        public void ListIsReadWithTheRequestingUsersRights()
+        {
+            context.User = new GenericPrincipal(new GenericIdentity("clerk"), null);
+
+            Assert.Null(Refresh(Site + "Salaries"));
+            Assert.IsType<UnauthorizedAccessException>(handler.Error.InnerException);
         }
 
         [Fact]

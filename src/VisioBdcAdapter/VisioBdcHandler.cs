@@ -111,7 +111,7 @@ namespace VisioBdcAdapter
                 {
                     if (codeToRunElevatedAction == null)
                         codeToRunElevatedAction = delegate { dt = GetData(siteUrl, listName); };
-                    SPSecurity.RunWithElevatedPrivileges(codeToRunElevatedAction);
+                    codeToRunElevatedAction();
                 }
                 catch (Exception ex)
                 {
@@ -204,8 +204,10 @@ namespace VisioBdcAdapter
             string usageLogDir = string.Empty;
             try
             {
-                RegistryKey usageLogRegistryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\14.0\WSS");
-                usageLogDir = usageLogRegistryKey.GetValue("UsageLogDir").ToString();
+                using (RegistryKey usageLogRegistryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\14.0\WSS"))
+                {
+                    usageLogDir = usageLogRegistryKey.GetValue("UsageLogDir").ToString();
+                }
             }
             catch (Exception)
             {
