@@ -72,7 +72,7 @@ namespace VisioBdcAdapter
             object site;
             object list;
 
-            SPSecurity.CodeToRunElevated codeToRunElevatedAction = null;
+            SPSecurity.CodeToRunElevated getDataAction = null;
             {
                 // Data Recordset Connect String check
                 if (!connection.TryGetValue("Site", out site) || string.IsNullOrEmpty(site as string))
@@ -109,9 +109,8 @@ namespace VisioBdcAdapter
                 DataTable dt = null;
                 try
                 {
-                    if (codeToRunElevatedAction == null)
-                        codeToRunElevatedAction = delegate { dt = GetData(siteUrl, listName); };
-                    codeToRunElevatedAction();
+                    getDataAction = delegate { dt = GetData(siteUrl, listName); };
+                    getDataAction();
                 }
                 catch (Exception ex)
                 {
