@@ -243,7 +243,7 @@ namespace VisioBdcAdapter
             }
             else
             {
-                throw new AddonDataHandlerException(string.Format("Trace is enabled but the log file location either does not exist or access is denied."));
+                throw new AddonDataHandlerException("Trace is enabled but the log file location either does not exist or access is denied.");
             }
         }
         #region IAsyncResult Members
@@ -273,7 +273,6 @@ namespace VisioBdcAdapter
         public override void Cancel()
         {
             httpContext.Trace.Write("DATA MODULE TRACE", "Cancel() called.");
-            return;
         }
 
         /// <summary>
@@ -298,7 +297,7 @@ namespace VisioBdcAdapter
             get { return this.asyncState; }
         }
 
-        public System.Threading.WaitHandle AsyncWaitHandle
+        public WaitHandle AsyncWaitHandle
         {
             get { return null; }
         }
