@@ -1,8 +1,4 @@
 using System;
-using Microsoft.Office.Visio.Server;
-using System.Web;
-using System.Data.SqlClient;
-using System.Data.Common;
 
 namespace Microsoft.DalmeDor
 {
